@@ -33,10 +33,10 @@ namespace Eltero.Desktop {
     static int original = -1;
     internal static string Store = @"Software\Eltero\Desktop";
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
-    struct AppBarData { internal uint size; internal IntPtr hwnd; internal uint callback; internal uint edge; internal Rect rect; internal IntPtr param; }
+    internal struct AppBarData { internal uint size; internal IntPtr hwnd; internal uint callback; internal uint edge; internal Rect rect; internal IntPtr param; }
     [StructLayout(LayoutKind.Sequential)]
-    struct Rect { internal int left, top, right, bottom; }
-    [DllImport("shell32.dll")] static extern UIntPtr SHAppBarMessage(uint message, ref AppBarData data);
+    internal struct Rect { internal int left, top, right, bottom; }
+    [DllImport("shell32.dll")] internal static extern UIntPtr SHAppBarMessage(uint message, ref AppBarData data);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern IntPtr FindWindowEx(IntPtr parent, IntPtr after, string kind, string title);
     [DllImport("user32.dll")] static extern uint GetWindowThreadProcessId(IntPtr hwnd, out uint process);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern int GetClassName(IntPtr hwnd, StringBuilder text, int length);
