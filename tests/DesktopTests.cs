@@ -32,7 +32,7 @@ namespace Eltero.Desktop.Tests {
         [Fact]
         public void OverlaySurfacesFollowDistinctClippedRectangles() {
             using (var ui = new FormThread()) {
-                ui.Invoke(() => { ui.Form.Bounds = new Rectangle(100, 100, 400, 300); ui.Form.Show(); return 0; });
+                ui.Invoke(() => { ui.Form.StartPosition = FormStartPosition.Manual; ui.Form.FormBorderStyle = FormBorderStyle.None; ui.Form.Bounds = new Rectangle(100, 100, 400, 300); ui.Form.Show(); return 0; });
                 System.Threading.Thread.Sleep(500);
                 var desktop = ui.Invoke(() => new NativeDesktop(ui.Form, false));
                 var inside = Tuple.Create(new Rectangle(120, 130, 50, 40), false);

@@ -56,7 +56,8 @@ namespace Eltero.Desktop.Tests {
                 Assert.Null(rows[0]["Fehlt"]);
                 rows = (List<Dictionary<string, object>>)await queue.Run(application => OutlookItems.Read(application, 6, 10, new[] { "Subject", "id" }));
                 Assert.Equal(4, rows.Count);
-                Assert.Equal("drei", rows[3]["id"]);
+                Assert.Equal("drei", rows[3]["Subject"]);
+                Assert.Null(rows[3]["id"]);
             }
         }
 
