@@ -18,7 +18,7 @@ internal sealed class WorkAreaReservation : IDisposable {
     /// matching ABE_ values.
     /// </summary>
     static readonly uint[] Sides = { 1, 2, 3, 0 };
-    readonly NativeWindow[] bars = new NativeWindow[4];
+    readonly Form[] bars = new Form[4];
     int[] requested = new int[4], reserved = new int[4];
 
     internal WorkAreaReservation(Form form) { this.form = form; }
@@ -33,12 +33,11 @@ internal sealed class WorkAreaReservation : IDisposable {
     int Reserve(int index, int size, Rectangle screen) {
         if (size <= 0) { Release(index); return 0; }
         if (bars[index] == null) {
-            var window = new NativeWindow();
-            window.CreateHandle(new CreateParams());
+            var window = new Form { ShowInTaskbar = false };
             var data = Data(window, index);
             data.callback = 0x8052;
             // A bar the shell refuses to register reserves nothing.
-            if (ExplorerTaskbar.SHAppBarMessage(0, ref data) == UIntPtr.Zero) { window.DestroyHandle(); return 0; }
+            if (ExplorerTaskbar.SHAppBarMessage(0, ref data) == UIntPtr.Zero) { window.Dispose(); return 0; }
             bars[index] = window;
         }
         var bar = Data(bars[index], index);
@@ -59,7 +58,7 @@ internal sealed class WorkAreaReservation : IDisposable {
         else rect.right = rect.left + size;
     }
 
-    static ExplorerTaskbar.AppBarData Data(NativeWindow window, int index) {
+    static ExplorerTaskbar.AppBarData Data(Form window, int index) {
         return new ExplorerTaskbar.AppBarData { size = (uint)System.Runtime.InteropServices.Marshal.SizeOf(typeof(ExplorerTaskbar.AppBarData)), hwnd = window.Handle, edge = Sides[index] };
     }
 
@@ -67,7 +66,7 @@ internal sealed class WorkAreaReservation : IDisposable {
         if (bars[index] == null) return;
         var data = Data(bars[index], index);
         ExplorerTaskbar.SHAppBarMessage(1, ref data);
-        bars[index].DestroyHandle();
+        bars[index].Dispose();
         bars[index] = null;
     }
 
