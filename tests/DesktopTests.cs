@@ -51,6 +51,19 @@ namespace Eltero.Desktop.Tests {
         }
 
         [Fact]
+        public void WorkAreaReservesAndReleasesEdges() {
+            using (var ui = new FormThread()) {
+                var desktop = ui.Invoke(() => new NativeDesktop(ui.Form, false));
+                Assert.Equal(new[] { 40, 0, 0, 12 }, ui.Invoke(() => desktop.SetWorkArea(40, 0, 0, 12)));
+                Assert.Equal(new[] { 0, 0, 0, 12 }, ui.Invoke(() => desktop.SetWorkArea(0, 0, 0, 12)));
+                var diagnostics = ui.Invoke(() => Program.Json.Serialize(desktop.Diagnostics()["workArea"]));
+                Assert.Contains("\"requested\":{\"top\":0,\"right\":0,\"bottom\":0,\"left\":12}", diagnostics);
+                ui.Invoke(() => { desktop.Dispose(); return 0; });
+                Assert.Equal(new[] { 0, 0, 0, 0 }, ui.Invoke(() => desktop.SetWorkArea(40, 0, 0, 0)));
+            }
+        }
+
+        [Fact]
         public void WorkAreaEdgesKeepOrderAndRejectBadValues() {
             Assert.Equal(new[] { 40, 0, 12, 3 }, MainForm.ReadWorkAreaEdges(Json("{\"left\":3,\"bottom\":12.0,\"top\":40}")));
             Assert.Equal("Pixelzahl muss ganzzahlig sein.", Assert.Throws<InvalidOperationException>(() => MainForm.ReadWorkAreaEdges(Json("{\"top\":12.5}"))).Message);
