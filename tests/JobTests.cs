@@ -33,25 +33,34 @@ namespace Eltero.Desktop.Tests {
             }
         }
 
-        static Dictionary<string, object> Reply(Process host, object id) {
-            for (string line; (line = host.StandardOutput.ReadLine()) != null;) {
-                if (!line.StartsWith("{")) continue;
-                var message = Program.Json.Deserialize<Dictionary<string, object>>(line);
-                if (message.ContainsKey("id") && Equals(message["id"], id)) return message;
-            }
+        static string Line(Process host, Func<string, bool> wanted) {
+            for (string line; (line = host.StandardOutput.ReadLine()) != null;) if (wanted(line)) return line;
             throw new EndOfStreamException("Der Host hat die Ausgabe beendet.");
+        }
+
+        static Dictionary<string, object> Reply(Process host, object id) {
+            return Program.Json.Deserialize<Dictionary<string, object>>(Line(host, line => line.StartsWith("{") &&
+                Equals(Program.Json.Deserialize<Dictionary<string, object>>(line).TryGetValue("id", out object found) ? found : null, id)));
+        }
+
+        /// <summary>
+        /// The windowed host as the README starts it, once its status file says ready.
+        /// </summary>
+        static Process StartHost(Options options) {
+            string exe = Path.Combine(ServiceTests.Root, "Eltero.Desktop.exe"), status = Path.Combine(options.Data, "native-host-status.json");
+            var host = Process.Start(Mono(exe, "--windowed --root " + OwnedService.Quote(options.Root) + " --data " + OwnedService.Quote(options.Data) +
+                " --python " + OwnedService.Quote(options.Python) + " --port " + options.Port));
+            var deadline = DateTime.UtcNow.AddSeconds(60);
+            while (!(File.Exists(status) && File.ReadAllText(status).Contains("\"ready\":true")) && !host.HasExited && DateTime.UtcNow < deadline) Thread.Sleep(200);
+            return host;
         }
 
         [Fact]
         public void HostServesPageRequestsAndBridgeUntilServiceEnds() {
             var options = ServiceTests.Options(ServiceTests.Root);
-            string exe = Path.Combine(ServiceTests.Root, "Eltero.Desktop.exe"), status = Path.Combine(options.Data, "native-host-status.json");
-            using (var host = Process.Start(Mono(exe, "--windowed --root " + OwnedService.Quote(options.Root) + " --data " + OwnedService.Quote(options.Data) +
-                " --python " + OwnedService.Quote(options.Python) + " --port " + options.Port))) {
+            using (var host = StartHost(options)) {
                 try {
-                    var deadline = DateTime.UtcNow.AddSeconds(60);
-                    while (!(File.Exists(status) && File.ReadAllText(status).Contains("\"ready\":true")) && !host.HasExited && DateTime.UtcNow < deadline) Thread.Sleep(200);
-                    Assert.Contains("\"ready\":true", File.ReadAllText(status));
+                    Assert.Contains("\"ready\":true", File.ReadAllText(Path.Combine(options.Data, "native-host-status.json")));
                     host.StandardInput.WriteLine("{\"id\":1,\"method\":\"setWorkArea\",\"params\":{\"top\":40}}");
                     host.StandardInput.WriteLine("not json");
                     host.StandardInput.WriteLine("{\"id\":2,\"method\":\"teleport\"}");
@@ -66,6 +75,28 @@ namespace Eltero.Desktop.Tests {
                     Assert.True(host.WaitForExit(30000));
                     Assert.Equal(0, host.ExitCode);
                     Assert.Contains("service-exited", File.ReadAllText(Path.Combine(options.Data, "native-host.log")));
+                } finally { if (!host.HasExited) host.Kill(); }
+            }
+        }
+
+        [Fact]
+        public void BrowserPolicyRoutesEditMenuAndPermissions() {
+            var options = ServiceTests.Options(ServiceTests.Root);
+            using (var host = StartHost(options)) {
+                try {
+                    host.StandardInput.WriteLine("!menu 10 20 editable");
+                    var posted = Program.Json.Deserialize<Dictionary<string, object>>(Line(host, line => line.Contains("\"context-menu\"")));
+                    var menu = (Dictionary<string, object>)posted["menu"];
+                    var paste = (Dictionary<string, object>)((Dictionary<string, object>)((IList)menu["items"])[2])["command"];
+                    string call = "{\"method\":\"menuInvoke\",\"params\":{\"token\":" + menu["token"] + ",\"id\":" + paste["id"] + "}}";
+                    Assert.True((bool)((Dictionary<string, object>)Post("http://127.0.0.1:" + options.Port + "/api/host/call", call)["result"])["ok"]);
+                    Assert.Equal("!menu 10 20 editable: Befehl " + paste["id"] + " (Einfügen) gewählt", Line(host, line => line.StartsWith("!")));
+                    host.StandardInput.WriteLine("!permission Microphone");
+                    Assert.Equal("!permission Microphone: Allow, im Profil gespeichert", Line(host, line => line.StartsWith("!")));
+                    host.StandardInput.WriteLine("!permission Camera");
+                    Assert.Equal("!permission Camera: Deny, nicht gespeichert", Line(host, line => line.StartsWith("!")));
+                    Post("http://127.0.0.1:" + options.Port + "/api/host/shutdown", "{}");
+                    Assert.True(host.WaitForExit(30000));
                 } finally { if (!host.HasExited) host.Kill(); }
             }
         }

@@ -3,8 +3,11 @@
  * browser without a script engine, with only the members the desktop host calls. Navigate fetches
  * the address over HTTP off the UI thread and raises NavigationStarting, ContentLoading and
  * NavigationCompleted on the UI thread. The page's messages come from standard input, one JSON
- * message per line (tab-separated file paths after it become CoreWebView2File objects); every
- * PostWebMessageAsJson and DevTools call is written to standard output as one line.
+ * message per line (tab-separated file paths after it become CoreWebView2File objects); a line
+ * that begins with "!" is instead the user's action in the browser (a followed link, a popup, a
+ * permission request, a right click, an ended browser process), whose outcome is reported as one
+ * line "!ACTION ARGUMENTS: OUTCOME". Every PostWebMessageAsJson and DevTools call is written to
+ * standard output as one line.
  */
 using System;
 using System.Collections.Generic;
@@ -112,13 +115,12 @@ namespace Microsoft.Web.WebView2.Core {
         public event EventHandler<CoreWebView2ContentLoadingEventArgs> ContentLoading;
         public event EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
         public event EventHandler<CoreWebView2WebMessageReceivedEventArgs> WebMessageReceived;
-        // Declared for the host's handlers; a browser without a script engine has no context
-        // menus, popups, permission requests, downloads or child processes, so they never occur.
-#pragma warning disable 0067
         public event EventHandler<CoreWebView2ContextMenuRequestedEventArgs> ContextMenuRequested;
         public event EventHandler<CoreWebView2NewWindowRequestedEventArgs> NewWindowRequested;
         public event EventHandler<CoreWebView2PermissionRequestedEventArgs> PermissionRequested;
         public event EventHandler<CoreWebView2ProcessFailedEventArgs> ProcessFailed;
+        // Declared for the host's handlers; a browser without a script engine starts no downloads.
+#pragma warning disable 0067
         public event EventHandler<CoreWebView2DownloadStartingEventArgs> DownloadStarting;
 #pragma warning restore 0067
 
@@ -129,33 +131,116 @@ namespace Microsoft.Web.WebView2.Core {
         public void Navigate(string uri) {
             if (!Uri.TryCreate(uri, UriKind.Absolute, out Uri address))
                 throw new ArgumentException("Ungültige Adresse: " + uri, nameof(uri));
-            Post(delegate {
-                var starting = new CoreWebView2NavigationStartingEventArgs(address.AbsoluteUri, false);
-                NavigationStarting?.Invoke(this, starting);
-                if (starting.Cancel) {
-                    NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(false, CoreWebView2WebErrorStatus.OperationCanceled));
-                    return;
-                }
-                int id = ++navigation;
-                IsLoading = true; owner.Invalidate();
-                Task.Run(() => Fetch(address)).ContinueWith(fetched => Post(delegate { Finish(id, fetched.Result); }));
-            });
+            Post(delegate { Start(address, null); });
         }
 
-        private void Finish(int id, Page page) {
+        /// <summary>
+        /// Runs on the UI thread. action is the input line of the user's navigation, whose outcome
+        /// is reported; null for the host's own Navigate.
+        /// </summary>
+        private void Start(Uri address, string action) {
+            var starting = new CoreWebView2NavigationStartingEventArgs(address.AbsoluteUri, action != null);
+            Raise(action ?? "Navigate " + address.AbsoluteUri, () => NavigationStarting?.Invoke(this, starting));
+            if (starting.Cancel) {
+                NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(false, CoreWebView2WebErrorStatus.OperationCanceled));
+                Report(action, "abgebrochen");
+                return;
+            }
+            int id = ++navigation;
+            IsLoading = true; owner.Invalidate();
+            Task.Run(() => Fetch(address)).ContinueWith(fetched => Post(delegate { Finish(id, fetched.Result, action); }));
+        }
+
+        private void Finish(int id, Page page, string action) {
             if (id != navigation) {
                 NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(false, CoreWebView2WebErrorStatus.OperationCanceled));
+                Report(action, "abgelöst");
                 return;
             }
             IsLoading = false;
             if (page.Error.HasValue) {
                 owner.Invalidate();
                 NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(false, page.Error.Value));
+                Report(action, "fehlgeschlagen: " + page.Error.Value);
                 return;
             }
             Source = page.Address; DocumentTitle = page.Title; owner.Invalidate();
             ContentLoading?.Invoke(this, new CoreWebView2ContentLoadingEventArgs());
             NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(true, CoreWebView2WebErrorStatus.Unknown));
+            Report(action, "geladen");
+        }
+
+        /// <summary>
+        /// One action line on the UI thread: "!navigate URL", "!popup URL", "!permission KIND [URL]",
+        /// "!menu X Y editable|plain" or "!exit KIND". A line that fits none is reported as such.
+        /// </summary>
+        private void Act(string action) {
+            string[] words = action.Substring(1).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            string verb = words.Length > 0 ? words[0] : "";
+            Uri address = null;
+            bool withAddress = words.Length == 2 && Uri.TryCreate(words[1], UriKind.Absolute, out address);
+            if (verb == "navigate" && withAddress) {
+                Start(address, action);
+            } else if (verb == "popup" && withAddress) {
+                var popup = new CoreWebView2NewWindowRequestedEventArgs(address.AbsoluteUri, true);
+                Raise(action, () => NewWindowRequested?.Invoke(this, popup));
+                Report(action, popup.Handled ? "vom Host übernommen" : "würde ein neues Fenster öffnen");
+            } else if (verb == "permission" && (words.Length == 2 || words.Length == 3) && Named(words[1], out CoreWebView2PermissionKind kind)) {
+                var permission = new CoreWebView2PermissionRequestedEventArgs(words.Length == 3 ? words[2] : Source, kind);
+                Raise(action, () => PermissionRequested?.Invoke(this, permission));
+                Report(action, permission.State + (permission.SavesInProfile ? ", im Profil gespeichert" : ", nicht gespeichert"));
+            } else if (verb == "menu" && words.Length == 4 && Int32.TryParse(words[1], out int x) && Int32.TryParse(words[2], out int y)
+                       && (words[3] == "editable" || words[3] == "plain")) {
+                ShowMenu(action, new System.Drawing.Point(x, y), words[3] == "editable");
+            } else if (verb == "exit" && words.Length == 2 && Named(words[1], out CoreWebView2ProcessFailedKind failed)) {
+                Raise(action, () => ProcessFailed?.Invoke(this, new CoreWebView2ProcessFailedEventArgs(failed)));
+                Report(action, "gemeldet");
+            } else {
+                Report(action, "unbekannte oder unvollständige Aktion");
+            }
+        }
+
+        private static bool Named<T>(string name, out T value) where T : struct {
+            value = default(T);
+            return Enum.GetNames(typeof(T)).Contains(name) && Enum.TryParse(name, out value);
+        }
+
+        /// <summary>
+        /// A right click with the stand-in's own edit rows. A handler that takes a deferral keeps
+        /// the menu open until it completes; the outcome is reported then.
+        /// </summary>
+        private void ShowMenu(string action, System.Drawing.Point location, bool editable) {
+            var items = new List<CoreWebView2ContextMenuItem>();
+            string[] labels = { "&Ausschneiden", "&Kopieren", "&Einfügen", "Alles &auswählen" };
+            for (int i = 0; i < labels.Length; i++)
+                items.Add(new CoreWebView2ContextMenuItem(labels[i], CoreWebView2ContextMenuItemKind.Command, 101 + i, null, new List<CoreWebView2ContextMenuItem>()));
+            CoreWebView2ContextMenuRequestedEventArgs menu = null;
+            menu = new CoreWebView2ContextMenuRequestedEventArgs(location, new CoreWebView2ContextMenuTarget(editable), items,
+                delegate { Closed(action, menu); });
+            Raise(action, () => ContextMenuRequested?.Invoke(this, menu));
+            if (!menu.Deferred) Closed(action, menu);
+        }
+
+        private static void Closed(string action, CoreWebView2ContextMenuRequestedEventArgs menu) {
+            CoreWebView2ContextMenuItem chosen = menu.MenuItems.FirstOrDefault(item => item.CommandId == menu.SelectedCommandId);
+            if (!menu.Handled) Report(action, "würde das eigene Menü zeigen");
+            else if (chosen != null) Report(action, "Befehl " + chosen.CommandId + " (" + chosen.Label.Replace("&", "") + ") gewählt");
+            else Report(action, menu.Deferred ? "kein Befehl gewählt" : "kein Menü gezeigt");
+        }
+
+        /// <summary>
+        /// An exception from a host handler is written as a line and goes no further: the real
+        /// browser gets it back, not the application.
+        /// </summary>
+        private static void Raise(string action, Action handlers) {
+            try { handlers(); } catch (Exception error) { Report(action, "Fehler im Host: " + error.Message); }
+        }
+
+        /// <summary>
+        /// Writes "ACTION: OUTCOME"; a navigation of the host's own (no action) is not reported.
+        /// </summary>
+        private static void Report(string action, string outcome) {
+            if (action != null) WriteLine(action + ": " + outcome);
         }
 
         private sealed class Page {
@@ -222,9 +307,9 @@ namespace Microsoft.Web.WebView2.Core {
         }
 
         /// <summary>
-        /// Each input line is one page message: JSON, then optional tab-separated file paths.
-        /// Source is read when the message is delivered on the UI thread. End of input ends the
-        /// reader.
+        /// Each input line is one page message: JSON, then optional tab-separated file paths; or,
+        /// beginning with "!", one action. Source is read when the message or action is delivered
+        /// on the UI thread. End of input ends the reader.
         /// </summary>
         private void ReadMessages() {
             try {
@@ -234,6 +319,7 @@ namespace Microsoft.Web.WebView2.Core {
                         string[] parts = line.Split('\t');
                         string json = parts[0].Trim();
                         if (json.Length == 0) continue;
+                        if (json.StartsWith("!")) { Post(delegate { Act(json); }); continue; }
                         IReadOnlyList<object> files = parts.Skip(1).Where(path => path.Length > 0)
                             .Select(path => (object)new CoreWebView2File(path)).ToList().AsReadOnly();
                         Post(delegate {

@@ -83,10 +83,16 @@ namespace Microsoft.Web.WebView2.Core {
         public int SelectedCommandId { get; set; }
 
         /// <summary>
+        /// Set once a handler has taken a deferral; the browser then waits for it.
+        /// </summary>
+        internal bool Deferred { get; private set; }
+
+        /// <summary>
         /// The menu waits until the deferral is completed; then resume reads Handled and
         /// SelectedCommandId.
         /// </summary>
         public CoreWebView2Deferral GetDeferral() {
+            Deferred = true;
             return new CoreWebView2Deferral(resume);
         }
     }
@@ -165,7 +171,19 @@ namespace Microsoft.Web.WebView2.Core {
 
     public enum CoreWebView2PermissionKind {
         UnknownPermission = 0,
-        Microphone = 1
+        Microphone = 1,
+        Camera = 2,
+        Geolocation = 3,
+        Notifications = 4,
+        OtherSensors = 5,
+        ClipboardRead = 6,
+        MultipleAutomaticDownloads = 7,
+        FileReadWrite = 8,
+        Autoplay = 9,
+        LocalFonts = 10,
+        MidiSystemExclusiveMessages = 11,
+        WindowManagement = 12,
+        PersistentStorage = 13
     }
 
     public enum CoreWebView2PermissionState {
@@ -184,7 +202,15 @@ namespace Microsoft.Web.WebView2.Core {
 
     public enum CoreWebView2ProcessFailedKind {
         BrowserProcessExited = 0,
-        RenderProcessExited = 1
+        RenderProcessExited = 1,
+        RenderProcessUnresponsive = 2,
+        FrameRenderProcessExited = 3,
+        UtilityProcessExited = 4,
+        SandboxHelperProcessExited = 5,
+        GpuProcessExited = 6,
+        PpapiPluginProcessExited = 7,
+        PpapiBrokerProcessExited = 8,
+        UnknownProcessExited = 9
     }
 
     public class CoreWebView2DownloadStartingEventArgs : EventArgs {
