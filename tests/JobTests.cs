@@ -39,8 +39,10 @@ namespace Eltero.Desktop.Tests {
         }
 
         static Dictionary<string, object> Reply(Process host, object id) {
-            return Program.Json.Deserialize<Dictionary<string, object>>(Line(host, line => line.StartsWith("{") &&
-                Equals(Program.Json.Deserialize<Dictionary<string, object>>(line).TryGetValue("id", out object found) ? found : null, id)));
+            for (;;) {
+                var message = Program.Json.Deserialize<Dictionary<string, object>>(Line(host, line => line.StartsWith("{")));
+                if (message.ContainsKey("id") && Equals(message["id"], id)) return message;
+            }
         }
 
         /// <summary>
