@@ -169,9 +169,10 @@ static class ExplorerDesktop {
                     Point logical; Check(Fn<GetItemPosition>(view, 11)(view, displayItem, out logical));
                     accessibilityId = ShellItemId;
                     Check(Fn<GetShellItem>(view, 29)(view, index, ref accessibilityId, out shellItem));
-                    // Kind 0x80058000 produces the stored path, and kind 0 produces the label that
-                    // is compared with the accessible name.
-                    string identifier = Name(shellItem, 0x80058000), label = Name(shellItem, 0);
+                    // Kind 0x80028000 produces the stored path (the file path, or a parsing name
+                    // for a virtual item such as the recycle bin), and kind 0 produces the label
+                    // that is compared with the accessible name.
+                    string identifier = Name(shellItem, 0x80028000), label = Name(shellItem, 0);
                     // The absolute ID list feeds SHGetFileInfo in IconPng.
                     Check(SHGetIDListFromObject(shellItem, out absolute));
                     // Accessible child IDs start at 1 because ID 0 means the list itself, so view
