@@ -699,9 +699,9 @@ namespace Eltero.Desktop
                 else SystemEvents.PowerModeChanged -= PowerChanged;
             }
             if (windows && hook == IntPtr.Zero) {
-                // Process and thread IDs of 0 take events from every process and thread. The flag
-                // is checked afterwards, and a failed hook leaves hook at zero.
-                hook = SetWinEventHook(3, 0x800c, IntPtr.Zero, callback, 0, 0, 0x2);
+                // Process and thread IDs of 0 take events from every process and thread, this
+                // one's included, which Changed filters itself. A failed hook leaves hook at zero.
+                hook = SetWinEventHook(3, 0x800c, IntPtr.Zero, callback, 0, 0, 0);
                 if (hook == IntPtr.Zero) throw new Win32Exception();
             }
             if (!windows && hook != IntPtr.Zero) { UnhookWinEvent(hook); hook = IntPtr.Zero; }
