@@ -442,6 +442,8 @@ namespace Eltero.Desktop {
       // blocks in its own loop until the drop ends, and the completion source carries the result
       // back.
       BeginInvoke((Action)delegate {
+        // A second request that passed the check above while this one awaited the service ends here.
+        if (dragging) { completion.SetException(new InvalidOperationException("Eine Datei wird bereits gezogen.")); return; }
         dragging = true;
         try {
           // Frees whatever window holds mouse capture, so the drag loop receives the mouse.
@@ -625,8 +627,9 @@ namespace Eltero.Desktop {
       if (e.CloseReason == CloseReason.WindowsShutDown) {
         if (desktop != null) desktop.BeforeClose(); allowClose = true; return;
       }
-      // Requests arriving while Shutdown is still running are cancelled.
-      if (closing) {
+      // Requests arriving while Shutdown is still running are cancelled; once allowClose is set,
+      // the close goes through without a second Shutdown.
+      if (closing || allowClose) {
         if (!allowClose) e.Cancel = true;
         return;
       }
