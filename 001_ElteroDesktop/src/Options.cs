@@ -6,17 +6,9 @@
  * surfaces as an exception for the caller to report.
  */
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
-using Windows.Foundation;
-using Windows.Networking;
 
 namespace Eltero.Desktop {
     internal sealed class Options {

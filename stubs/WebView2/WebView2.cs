@@ -3,7 +3,6 @@
  * Windows: only the members the desktop host calls. It has no renderer; it paints the current
  * page's title and address (and "lädt …" while a page loads) on its background colour.
  */
-using System;
 using System.Drawing;
 using System.Threading.Tasks;
 using System.Windows.Forms;
