@@ -15,7 +15,7 @@ static class Launcher
     /// Wraps the value in double quotes and backslash-escapes embedded quotes so each path stays
     /// one argument.
     /// </summary>
-    static string Q(string s) { return "\"" + s.Replace("\"", "\\\"") + "\""; }
+    static string Quote(string s) { return "\"" + s.Replace("\"", "\\\"") + "\""; }
 
     [STAThread]
     static int Main(string[] args)
@@ -43,8 +43,8 @@ static class Launcher
         string extra = string.Join(" ", args.Where(a => a == "--windowed").ToArray());
         // Root is trimmed so that no trailing separator can escape its closing quote.
         var psi = new ProcessStartInfo(desktop,
-            "--root " + Q(root.TrimEnd(Path.DirectorySeparatorChar)) +
-            " --data " + Q(data) + " --python " + Q(python) +
+            "--root " + Quote(root.TrimEnd(Path.DirectorySeparatorChar)) +
+            " --data " + Quote(data) + " --python " + Quote(python) +
             (extra.Length > 0 ? " " + extra : ""));
         psi.UseShellExecute = false;
         psi.WorkingDirectory = root;
