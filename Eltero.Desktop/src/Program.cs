@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
-using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
@@ -83,11 +82,8 @@ namespace Eltero.Desktop {
                 Directory.CreateDirectory(options.Data);
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
-                ThreadExceptionEventHandler onThreadException = null;
                 using (var form = new MainForm(options)) {
-                    if (onThreadException == null)
-                        onThreadException = (sender, e) => form.ReportFatal(e.Exception);
-                    Application.ThreadException += onThreadException;
+                    Application.ThreadException += (sender, e) => form.ReportFatal(e.Exception);
                     Application.Run(form);
                 }
                 return 0;
