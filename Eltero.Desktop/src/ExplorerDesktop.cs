@@ -110,30 +110,30 @@ static class ExplorerDesktop {
     /// finally.
     /// </summary>
     internal static Dictionary<string, object> Read() {
-        object shellValue = null, automaticValue = null;
+        object shellWindows = null, desktopWindow = null;
         IAccessible accessible = null, list = null;
-        IntPtr tree = IntPtr.Zero, provider = IntPtr.Zero, browser = IntPtr.Zero, viewValue = IntPtr.Zero, view = IntPtr.Zero, images = IntPtr.Zero;
+        IntPtr desktopUnknown = IntPtr.Zero, provider = IntPtr.Zero, browser = IntPtr.Zero, shellView = IntPtr.Zero, view = IntPtr.Zero, images = IntPtr.Zero;
         try {
             // The CLSID object is late bound through dynamic; a null result from FindWindowSW
             // means no desktop view was found.
-            shellValue = Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("9ba05972-f6a8-11cf-a442-00a0c90a8f39")));
+            shellWindows = Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("9ba05972-f6a8-11cf-a442-00a0c90a8f39")));
             object start = 0, ignored = null;
             int found;
-            automaticValue = ((dynamic)shellValue).FindWindowSW(ref start, ref ignored, 8, out found, 1);
-            if (automaticValue == null) throw new InvalidOperationException("Die Explorer-Desktopansicht ist nicht verfügbar.");
-            // GetIUnknownForObject adds a reference, released later as tree.
-            tree = Marshal.GetIUnknownForObject(automaticValue);
-            provider = Query(tree, ServiceProviderId);
+            desktopWindow = ((dynamic)shellWindows).FindWindowSW(ref start, ref ignored, 8, out found, 1);
+            if (desktopWindow == null) throw new InvalidOperationException("Die Explorer-Desktopansicht ist nicht verfügbar.");
+            // GetIUnknownForObject adds a reference, released later as desktopUnknown.
+            desktopUnknown = Marshal.GetIUnknownForObject(desktopWindow);
+            provider = Query(desktopUnknown, ServiceProviderId);
             Guid topLevel = TopLevelBrowserId, browserId = BrowserId;
             // The chain is provider slot 3, which yields browser, then browser slot 15, which
-            // yields viewValue, then a query for the folder view; each step depends on the one
+            // yields shellView, then a query for the folder view; each step depends on the one
             // before.
             Check(Fn<QueryService>(provider, 3)(provider, ref topLevel, ref browserId, out browser));
-            Check(Fn<GetInterface>(browser, 15)(browser, out viewValue));
-            view = Query(viewValue, FolderViewId);
+            Check(Fn<GetInterface>(browser, 15)(browser, out shellView));
+            view = Query(shellView, FolderViewId);
             // This one window handle supplies the screen origin, client size, DPI and
             // accessibility root.
-            IntPtr viewWindow; Check(Fn<GetWindow>(viewValue, 3)(viewValue, out viewWindow));
+            IntPtr viewWindow; Check(Fn<GetWindow>(shellView, 3)(shellView, out viewWindow));
             uint mode; int iconSize; Check(Fn<GetViewModeAndIconSize>(view, 36)(view, out mode, out iconSize));
             Point spacing; Check(Fn<GetSpacing>(view, 12)(view, out spacing));
             // Origin starts at client (0,0), so ClientToScreen turns it into the screen position
@@ -216,9 +216,9 @@ static class ExplorerDesktop {
             if (list != null && !ReferenceEquals(list, accessible)) Marshal.ReleaseComObject(list);
             if (accessible != null) Marshal.ReleaseComObject(accessible);
             // Pointers are released roughly in reverse order of acquisition.
-            Release(images); Release(view); Release(viewValue); Release(browser); Release(provider); Release(tree);
-            if (automaticValue != null && Marshal.IsComObject(automaticValue)) Marshal.ReleaseComObject(automaticValue);
-            if (shellValue != null && !ReferenceEquals(shellValue, automaticValue) && Marshal.IsComObject(shellValue)) Marshal.ReleaseComObject(shellValue);
+            Release(images); Release(view); Release(shellView); Release(browser); Release(provider); Release(desktopUnknown);
+            if (desktopWindow != null && Marshal.IsComObject(desktopWindow)) Marshal.ReleaseComObject(desktopWindow);
+            if (shellWindows != null && !ReferenceEquals(shellWindows, desktopWindow) && Marshal.IsComObject(shellWindows)) Marshal.ReleaseComObject(shellWindows);
         }
     }
     /// <summary>

@@ -173,11 +173,11 @@ public sealed class SystemNetwork : IDisposable {
         // The summary follows the primary connection, else the first one; with Wi‑Fi and a primary
         // Ethernet link, type is "ethernet", and with no connections type is "none", name is empty
         // and bars is null.
-        Dictionary<string, object> active2 = connections.FirstOrDefault(c => (bool)c["primary"]) ?? connections.FirstOrDefault();
+        Dictionary<string, object> summary = connections.FirstOrDefault(c => (bool)c["primary"]) ?? connections.FirstOrDefault();
         return new Dictionary<string, object> {
             { "connected", connections.Count > 0 }, { "internet", connections.Any(c => (bool)c["internet"]) },
-            { "type", active2 == null ? "none" : active2["type"] }, { "name", active2 == null ? "" : active2["name"] },
-            { "bars", active2 == null ? (object)null : active2["bars"] }, { "connections", connections },
+            { "type", summary == null ? "none" : summary["type"] }, { "name", summary == null ? "" : summary["name"] },
+            { "bars", summary == null ? null : summary["bars"] }, { "connections", connections },
             { "wifi_available", this.radios.Any(r => r.Kind == RadioKind.WiFi) }, { "error", this.radioError }, { "events_error", this.notificationError }
         };
     }

@@ -728,14 +728,14 @@ namespace Eltero.Desktop
                 // Only x and y are read, from the start of the data the hook passes.
                 var point = (Point)Marshal.PtrToStructure(data, typeof(Point));
                 var window = GetAncestor(WindowFromPoint(point), 2);
-                var automation = false;
+                var own = false;
                 while (window != IntPtr.Zero) {
                     uint process;
                     GetWindowThreadProcessId(window, out process);
-                    if ((int)process == Process.GetCurrentProcess().Id) { automation = true; break; }
+                    if ((int)process == Process.GetCurrentProcess().Id) { own = true; break; }
                     window = GetWindow(window, 4);
                 }
-                if (!automation) owner.BeginInvoke((Action)(() => {
+                if (!own) owner.BeginInvoke((Action)(() => {
                     if (!disposed && mouseHook != IntPtr.Zero)
                         owner.Post(new { @event = "outside-pointer" });
                 }));
