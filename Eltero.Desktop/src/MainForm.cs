@@ -313,8 +313,7 @@ namespace Eltero.Desktop {
           foreach (object additionalObject in e.AdditionalObjects) {
             CoreWebView2File file = additionalObject as CoreWebView2File;
             if (file == null || String.IsNullOrEmpty(file.Path)) throw new InvalidOperationException("Die Quelle liefert keinen echten lokalen Dateipfad.");
-            string path = Path.GetFullPath(file.Path);
-            paths.Add(path);
+            paths.Add(Path.GetFullPath(file.Path));
           }
           if (paths.Count == 0) throw new InvalidOperationException("Keine erreichbaren Dateien in der Ablage.");
           result = new { paths = paths };
@@ -463,11 +462,10 @@ namespace Eltero.Desktop {
     /// </summary>
     private async Task<object> OpenGallery(string url, string title) {
       if (gallery != null && !gallery.IsDisposed) {
-        Form existing = gallery;
-        if (existing.WindowState == FormWindowState.Minimized) existing.WindowState = FormWindowState.Normal;
-        existing.Show(); existing.Activate();
+        if (gallery.WindowState == FormWindowState.Minimized) gallery.WindowState = FormWindowState.Normal;
+        gallery.Show(); gallery.Activate();
         // The gallery's browser is the form's first control and shares the main environment.
-        await ((WebView2)existing.Controls[0]).EnsureCoreWebView2Async(environment);
+        await ((WebView2)gallery.Controls[0]).EnsureCoreWebView2Async(environment);
         return new { ok=true };
       }
       Form form = new Form();
